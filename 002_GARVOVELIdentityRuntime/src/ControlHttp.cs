@@ -4,7 +4,7 @@ using System.Threading; using System.Threading.Tasks; using Newtonsoft.Json; usi
 namespace GARVOVEL.IdentityRuntime {
 public sealed class ControlReply { public int Status; public JObject Json; public string Code; }
 public sealed class ControlHttp : IControlHttp, IDisposable {
-    private const string Origin="https://cloud-control.example";
+    private static string Origin{get{return Environment.GetEnvironmentVariable("GARVOVEL_CONTROL_ORIGIN")??"https://cloud-control.example";}}
     private readonly HttpClient client;
     public ControlHttp():this(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,UseDefaultCredentials=false,Credentials=null}){}
     internal ControlHttp(HttpMessageHandler handler){client=new HttpClient(handler);client.Timeout=System.Threading.Timeout.InfiniteTimeSpan;}

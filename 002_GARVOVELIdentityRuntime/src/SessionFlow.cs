@@ -56,7 +56,7 @@ namespace GARVOVEL.IdentityRuntime
             long v=(long)t; if(v<min || v>9007199254740991L) throw new InvalidOperationException("SCHEMA"); return v; }
         static JObject Exact(JObject o,params string[] names) { if(o==null || o.Properties().Count()!=names.Length||names.Any(n=>o[n]==null)) throw new InvalidOperationException("SCHEMA"); return o; }
         async Task<JObject> Post(ControlRoute path, JObject body, string token, long g) {
-            ControlReply r=await http.Post(path,body,token,cancel.Token,path==ControlRoute.ChallengeCreate?route:null).ConfigureAwait(false);
+            ControlReply r=await http.Post(path,body,token,cancel.Token,path==ControlRoute.Challenge?route:null).ConfigureAwait(false);
             Check(g); RuntimeDiagnostic.Http((int)path+1,r.Status);
             if(r.Status!=200 || r.Json==null || r.Json["ok"]==null || r.Json["ok"].Type!=JTokenType.Boolean || !(bool)r.Json["ok"]) throw new InvalidOperationException("HTTP_REJECTED");
             return r.Json;
@@ -92,14 +92,14 @@ namespace GARVOVEL.IdentityRuntime
                 RuntimeDiagnostic.Step(2,1); var first=await Native("gate",null,g).ConfigureAwait(false);
                 if(first.State!="WRITERS_BLOCKED") throw new InvalidOperationException("WRITER_GATE");
                 string connection=route.Boot+":"+route.Epoch+":"+Guid.NewGuid().ToString("N");
-                RuntimeDiagnostic.Step(2,2); var ch=await Post(ControlRoute.ChallengeCreate, new JObject{{"account",route.Account},{"map","MJSY2"},{"connection",connection}}, null, g).ConfigureAwait(false);
+                RuntimeDiagnostic.Step(2,2); var ch=await Post(ControlRoute.Challenge, new JObject{{"account",route.Account},{"map","MJSY2"},{"connection",connection}}, null, g).ConfigureAwait(false);
                 var ok=Exact(ch,"ok","challenge"); var t=ok["challenge"] as JObject; var c=Exact(t,"id","account","map","connection","nonce","createdAt","expiresAt");
                 string id=Str(c,"id",64); ci=Str(c,"nonce",64); long created=Num(c,"createdAt",1), exp=Num(c,"expiresAt",1);
                 if(Str(c,"account",64)!=route.Account||Str(c,"map",64)!="MJSY2"||Str(c,"connection",128)!=connection||!NativeQueue.Hex(ci)||created>now()+5||exp<=now()||exp-created>120) throw new InvalidOperationException("CHALLENGE_SCOPE");
                 RuntimeDiagnostic.Step(2,3);
                 lock(gate){ state="JN_PROOF"; } var prove=await Native("proof",ci,g).ConfigureAwait(false);
                 if(prove.State!="SAVE_RETURNED_UNVERIFIED") throw new InvalidOperationException("PROOF_WRITE");
-                RuntimeDiagnostic.Step(2,4); var cr=await Post(ControlRoute.ChallengeComplete,new JObject{{"challengeId",id},{"connection",connection},{"proof","jn-private-score-v1"}},null,g).ConfigureAwait(false);
+                RuntimeDiagnostic.Step(2,4); var cr=await Post(ControlRoute.Session,new JObject{{"challengeId",id},{"connection",connection},{"proof","jn-private-score-v1"}},null,g).ConfigureAwait(false);
                 var s=Exact(cr,"ok","token","account","map","gameId","expiresAt","absoluteExpiresAt"); string bearer=Str(s,"token",69), game=Str(s,"gameId",96);
                 long seen=Num(s,"expiresAt",1), absolute=Num(s,"absoluteExpiresAt",1);
                 if(!ControlHttp.Token(bearer)||Str(s,"account",64)!=route.Account||Str(s,"map",64)!="MJSY2"||!RouteIdentity.Hex(game,32)||seen<=now()||seen>absolute) throw new InvalidOperationException("SESSION_SCOPE");
