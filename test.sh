@@ -3,7 +3,7 @@
 set -eo pipefail
 cd "$(dirname "$0")"
 stubs/mono32 --version >/dev/null
-dotnet build tests/Tests.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build tests/Tests.csproj -nologo -v q "-clp:ErrorsOnly;NoSummary"
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 cd tests/bin/Debug/net48
 set +e; ../../../../stubs/mono32 "$runner" Tests.dll -parallel none "$@" | tee /tmp/garvovel-tests.log; rc=${PIPESTATUS[0]}; set -e
