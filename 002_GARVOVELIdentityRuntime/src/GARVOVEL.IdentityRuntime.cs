@@ -226,6 +226,7 @@ namespace GARVOVEL.IdentityRuntime
         {
             if (Thread.CurrentThread.ManagedThreadId != owner || disposed || active != null)
                 throw new InvalidOperationException("LIFECYCLE");
+            RuntimeDiagnostic.Reset();
             queue = new NativeQueue(existingOwnerNativeOps);
             var s = new SessionFlow(queue, http, archive, new FileImportJournal(journalDirectory, now), now, save);
             Volatile.Write(ref active, s);
