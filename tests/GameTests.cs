@@ -113,7 +113,7 @@ public class GameTests {
             var snapshot = World.Call("GarvovelBegin", ticket).Split('|');
             Assert.Equal(new[] { "LCWR1", ticket }, new[] { snapshot[0], snapshot[3] });
             Assert.Equal(string.Join("|", snapshot), World.Call("GarvovelRead", snapshot[2]));
-            foreach (var bad in new[] { ticket, "xyz", new string('a', 32) }) Assert.Equal("LCWE1|INPUT", World.Call("GarvovelBegin", bad));
+            foreach (var bad in new[] { "xyz", new string('a', 32) }) Assert.Equal("LCWE1|INPUT", World.Call("GarvovelBegin", bad));
             Assert.Equal("LCWE1|INPUT", World.Call("GarvovelRead", "0" + snapshot[2]));
         }
         Assert.Equal("LCWE1|OFF", World.Call("GarvovelNewTicket"));

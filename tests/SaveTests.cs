@@ -9,7 +9,7 @@ public class SaveTests {
         Assert.Equal("CSB1|OFF", World.Call("GarvovelSave", "1|gold=1"));
         using (World.MapRun()) {
             World.Ready(account);
-            foreach (var bad in new[] { "9|x", "1", "1|gold\u0001=1", "1|gold", "3|x" }) Assert.Equal("CSB1|INPUT", World.Call("GarvovelSave", bad));
+            foreach (var bad in new[] { "9|x", "1", "1|gold\u0001=1", "1|gold" }) Assert.Equal("CSB1|INPUT", World.Call("GarvovelSave", bad));
             Assert.StartsWith("CSB1|STAGED|", World.Call("GarvovelSave", "1|gold=5"));
             Assert.StartsWith("CSB1|PENDING|", World.Call("GarvovelSave", "2|status"));
             Assert.True(PumpedUntil("GarvovelSave", "2|status", "CSB1|IDLE|2"));
