@@ -177,6 +177,10 @@ public class IdentityRules {
         foreach (var bad in new Action[] { () => make("Alice", boot, 1, hash, md5, ""), () => make("alice", boot, 0, hash, md5, ""), () => make("alice", boot, 2147483648, hash, md5, ""), () => make("alice", boot + "0", 1, hash, md5, ""), () => make("alice", boot, 1, hash, md5, "tag\n"), () => make("alice", boot, 1, hash, md5, null) })
             Assert.Throws<InvalidOperationException>(bad);
     }
+    [Fact] public void CaptureFailsWithoutThePrivateScoreNative() {
+        var c = FixedInit2.Invoke(typeof(object).Assembly, "MJSY", "alice", "secret", "");
+        Assert.Equal("NATIVE_FAILED", c.Status); Assert.NotEqual(0, c.NativeResult); Assert.Null(c.Raw);
+    }
     [Fact] public void TicketsAreHexAndEpochsCanonicalDecimals() {
         Assert.True(RouteService.Hex(new string('a', 32))); Assert.False(RouteService.Hex(new string('A', 32))); Assert.False(RouteService.Hex(new string('a', 31)));
         Assert.True(RouteService.Epoch("1")); Assert.True(RouteService.Epoch("2147483647"));
