@@ -35,7 +35,6 @@ public class SaveTests {
         Assert.Equal("CNERR|OFF", World.Call("GarvovelPoll", "x"));
         using (World.MapRun()) {
             World.Ready(World.Account());
-            string poll; while ((poll = World.Call("GarvovelPoll", "x")) != "CN1|NONE") World.Call("GarvovelSeal", poll.Substring(10));
             World.Call("GarvovelSave", "1|gold=8");
             Assert.True(World.Until(() => { World.Call("GarvovelTick", "1"); return World.Call("GarvovelPoll", "x") != "CN1|NONE"; }));
             var id = World.Call("GarvovelPoll", "x").Substring(10);

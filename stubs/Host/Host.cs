@@ -59,7 +59,7 @@ namespace Host {
                 var p = (IPlugin)Activator.CreateInstance(type); plugins.Add(p); p.Initialize(); p.OnGameLoad();
             }
         }
-        public static void MapLoad() { foreach (var p in plugins.OfType<IMapPlugin>()) p.OnMapLoad(); }
+        public static void MapLoad() { MemPatch.Reset(); foreach (var p in plugins.OfType<IMapPlugin>()) p.OnMapLoad(); }
         public static void MapEnd() { foreach (var p in plugins.OfType<IMapPlugin>()) p.OnMapEnd(); }
         public static void Exit() { foreach (var p in plugins) p.OnProgramExit(); }
         public static bool Registered(string name) { lock (natives) return natives.ContainsKey(name); }
@@ -131,6 +131,8 @@ namespace Host {
             Game.Export(Module, "GarvovelRouteRequestV1", Handler(Route));
             Game.Export(Module, "GarvovelCompletionRequestV1", Handler(Completion));
         }
+        // Each map run starts with an empty save queue and no completions.
+        internal static void Reset() { lock (gate) { staged.Clear(); completions.Clear(); } }
         static uint Write(string line, IntPtr output, uint capacity) {
             byte[] b = Encoding.ASCII.GetBytes(line + "\0");
             if (output == IntPtr.Zero || b.Length > capacity) return 0;
