@@ -131,8 +131,7 @@ namespace CloudControl {
                         archive = new JObject { { "revision", 1 }, { "committedAt", now }, { "importRequestId", id }, { "values", JObject.Parse(Text(request, "raw")) } };
                         Store(s.Account, archive);
                     } else if ((string)archive["importRequestId"] != id) throw new Reply(409, Fail("REVISION"));
-                    var ack = Commit(archive); ack.Remove("ok");
-                    return new JObject { { "ok", true }, { "committed", true }, { "requestId", id } }.Also(ack);
+                    return new JObject { { "ok", true }, { "committed", true }, { "requestId", id } }.Also(Commit(archive));
                 }
                 case "POST /cloud/v1/archive": {
                     var s = Bearer(token); Held(s, request); var archive = Archive(s.Account);
