@@ -10,8 +10,8 @@ public sealed class ControlHttp : IControlHttp, IDisposable {
     internal ControlHttp(HttpMessageHandler handler){client=new HttpClient(handler);client.Timeout=System.Threading.Timeout.InfiniteTimeSpan;}
     private static string Path(ControlRoute route){switch(route){case ControlRoute.Challenge:return"/cloud/v1/challenge";case ControlRoute.Session:return"/cloud/v1/session";case ControlRoute.Acquire:return"/cloud/v1/lease/acquire";case ControlRoute.Renew:return"/cloud/v1/lease/renew";case ControlRoute.Import:return"/cloud/v1/import";case ControlRoute.Release:return"/cloud/v1/lease/release";default:throw new InvalidOperationException();}}
     public async Task<ControlReply> Post(ControlRoute route,JObject body,string bearer,CancellationToken cancel,RouteIdentity admission=null){
-        bool funded=route!=ControlRoute.Release;
-        if(funded){RuntimeDiagnostic.Step(3,1);RuntimeDiagnostic.Http((int)route+1,0);}
+        bool traced=route!=ControlRoute.Release;
+        if(traced){RuntimeDiagnostic.Step(3,1);RuntimeDiagnostic.Http((int)route+1,0);}
         if(body==null)throw new InvalidOperationException("INPUT");
         byte[] bytes=new UTF8Encoding(false,true).GetBytes(body.ToString(Formatting.None));
         if(bytes.Length>1048576)throw new InvalidOperationException("LIMIT");
@@ -27,17 +27,17 @@ public sealed class ControlHttp : IControlHttp, IDisposable {
                 try{
                     try{
                         HttpResponseMessage response;
-                        if(funded)RuntimeDiagnostic.Step(3,2);
+                        if(traced)RuntimeDiagnostic.Step(3,2);
                         response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,time.Token).ConfigureAwait(false);
                         using(response){
                             int status=(int)response.StatusCode;
-                            if(funded){RuntimeDiagnostic.Step(3,3);RuntimeDiagnostic.Http((int)route+1,status);}
-                            bool dup=route==ControlRoute.Acquire&&status==409;
-                            if(status!=200&&!dup)return new ControlReply{Status=status};
-                            int max=dup?256:16384;
+                            if(traced){RuntimeDiagnostic.Step(3,3);RuntimeDiagnostic.Http((int)route+1,status);}
+                            bool conflict=route==ControlRoute.Acquire&&status==409;
+                            if(status!=200&&!conflict)return new ControlReply{Status=status};
+                            int max=conflict?256:16384;
                             var length=response.Content.Headers.ContentLength;
                             if(length>max&&length.HasValue)throw new InvalidOperationException("RESPONSE_LIMIT");
-                            if(funded)RuntimeDiagnostic.Step(3,4);
+                            if(traced)RuntimeDiagnostic.Step(3,4);
                             using(var stream=await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                             using(var copy=new MemoryStream()){
                                 var buffer=new byte[2048];
@@ -45,13 +45,13 @@ public sealed class ControlHttp : IControlHttp, IDisposable {
                                 while((n=await stream.ReadAsync(buffer,0,buffer.Length,time.Token).ConfigureAwait(false))>0){if(copy.Length+n>max)throw new InvalidOperationException("RESPONSE_LIMIT");copy.Write(buffer,0,n);}
                                 time.Token.ThrowIfCancellationRequested();
                                 string raw=new UTF8Encoding(false,true).GetString(copy.ToArray());
-                                if(funded)RuntimeDiagnostic.Step(3,5);
+                                if(traced)RuntimeDiagnostic.Step(3,5);
                                 JObject json=StrictObject(raw);
-                                if(dup)return new ControlReply{Status=status,Code=json.Count==2&&json["ok"]!=null&&json["ok"].Type==JTokenType.Boolean&&!(bool)json["ok"]&&json["code"]!=null&&json["code"].Type==JTokenType.String&&(string)json["code"]=="ACTIVE_OTHER_GAME"?"ACTIVE_OTHER_GAME":null};
+                                if(conflict)return new ControlReply{Status=status,Code=json.Count==2&&json["ok"]!=null&&json["ok"].Type==JTokenType.Boolean&&!(bool)json["ok"]&&json["code"]!=null&&json["code"].Type==JTokenType.String&&(string)json["code"]=="ACTIVE_OTHER_GAME"?"ACTIVE_OTHER_GAME":null};
                                 return new ControlReply{Status=status,Json=json};
                             }
                         }
-                    }catch(Exception ex){if(funded&&!cancel.IsCancellationRequested)RuntimeDiagnostic.Failure(3,ex);throw;}
+                    }catch(Exception ex){if(traced&&!cancel.IsCancellationRequested)RuntimeDiagnostic.Failure(3,ex);throw;}
                 }finally{Array.Clear(bytes,0,bytes.Length);}
             }
         }

@@ -41,7 +41,7 @@ namespace GARVOVEL.IdentityRuntime {
         private static long Number(string s,bool positive){ long v; if(s.Length==0||s.Length>16||(s.Length>1&&s[0]=='0')||!long.TryParse(s,NumberStyles.None,CultureInfo.InvariantCulture,out v)||v<(positive?1:0)||v>9007199254740991L)throw new InvalidOperationException("LOAD_META"); return v; }
         internal static ArchiveView Metadata(string s){ if(s=="LCWLOAD1|ERROR|BUDGET")throw new CompletionBudgetException(); if(s=="LCWLOAD1|ERROR|CAPACITY")throw new InvalidOperationException("LOAD_CAPACITY");
             var p=s.Split('|'); if(p.Length!=7||p[0]!="LCWLOAD1")throw new InvalidOperationException("LOAD_FAILED"); if(p[1]=="UNINITIALIZED"){ if(s!="LCWLOAD1|UNINITIALIZED|0|0|0|0|-")throw new InvalidOperationException("LOAD_META"); return new ArchiveView{State="uninitialized"}; } if(p[1]!="READY"||!RouteIdentity.Hex(p[6],64))throw new InvalidOperationException("LOAD_META");
-            var rev=Number(p[2],true); var at=Number(p[3],true); var endsAt=Number(p[4],false); var bytes=Number(p[5],true); if(endsAt>1500||bytes<2||bytes>524288)throw new InvalidOperationException("LOAD_META"); return new ArchiveView{State="ready",Revision=rev,CommittedAt=at,KeyCount=(int)endsAt,ByteCount=(int)bytes,Digest=p[6]}; }
+            var rev=Number(p[2],true); var at=Number(p[3],true); var keys=Number(p[4],false); var bytes=Number(p[5],true); if(keys>1500||bytes<2||bytes>524288)throw new InvalidOperationException("LOAD_META"); return new ArchiveView{State="ready",Revision=rev,CommittedAt=at,KeyCount=(int)keys,ByteCount=(int)bytes,Digest=p[6]}; }
         public Task<ArchiveView> Load(bool exact,long revision,CancellationToken cancel){
             long capturedEpoch;
             lock(epochGate){ capturedEpoch=epoch; }

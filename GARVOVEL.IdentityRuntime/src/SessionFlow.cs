@@ -86,7 +86,7 @@ namespace GARVOVEL.IdentityRuntime
             }
         }
         async Task Connect(long g) {
-            string ci=null;
+            string nonce=null;
             try {
                 Check(g);
                 RuntimeDiagnostic.Step(2,1); var first=await Native("gate",null,g).ConfigureAwait(false);
@@ -94,21 +94,21 @@ namespace GARVOVEL.IdentityRuntime
                 string connection=route.Boot+":"+route.Epoch+":"+Guid.NewGuid().ToString("N");
                 RuntimeDiagnostic.Step(2,2); var ch=await Post(ControlRoute.Challenge, new JObject{{"account",route.Account},{"map","MJSY2"},{"connection",connection}}, null, g).ConfigureAwait(false);
                 var ok=Exact(ch,"ok","challenge"); var t=ok["challenge"] as JObject; var c=Exact(t,"id","account","map","connection","nonce","createdAt","expiresAt");
-                string id=Str(c,"id",64); ci=Str(c,"nonce",64); long created=Num(c,"createdAt",1), exp=Num(c,"expiresAt",1);
-                if(Str(c,"account",64)!=route.Account||Str(c,"map",64)!="MJSY2"||Str(c,"connection",128)!=connection||!NativeQueue.Hex(ci)||created>now()+5||exp<=now()||exp-created>120) throw new InvalidOperationException("CHALLENGE_SCOPE");
+                string id=Str(c,"id",64); nonce=Str(c,"nonce",64); long created=Num(c,"createdAt",1), exp=Num(c,"expiresAt",1);
+                if(Str(c,"account",64)!=route.Account||Str(c,"map",64)!="MJSY2"||Str(c,"connection",128)!=connection||!NativeQueue.Hex(nonce)||created>now()+5||exp<=now()||exp-created>120) throw new InvalidOperationException("CHALLENGE_SCOPE");
                 RuntimeDiagnostic.Step(2,3);
-                lock(gate){ state="JN_PROOF"; } var prove=await Native("proof",ci,g).ConfigureAwait(false);
+                lock(gate){ state="JN_PROOF"; } var prove=await Native("proof",nonce,g).ConfigureAwait(false);
                 if(prove.State!="SAVE_RETURNED_UNVERIFIED") throw new InvalidOperationException("PROOF_WRITE");
                 RuntimeDiagnostic.Step(2,4); var cr=await Post(ControlRoute.Session,new JObject{{"challengeId",id},{"connection",connection},{"proof","jn-private-score-v1"}},null,g).ConfigureAwait(false);
                 var s=Exact(cr,"ok","token","account","map","gameId","expiresAt","absoluteExpiresAt"); string bearer=Str(s,"token",69), game=Str(s,"gameId",96);
-                long seen=Num(s,"expiresAt",1), absolute=Num(s,"absoluteExpiresAt",1);
-                if(!ControlHttp.Token(bearer)||Str(s,"account",64)!=route.Account||Str(s,"map",64)!="MJSY2"||!RouteIdentity.Hex(game,32)||seen<=now()||seen>absolute) throw new InvalidOperationException("SESSION_SCOPE");
-                RuntimeDiagnostic.Step(2,5); var acq=await Acquire(bearer,seen,absolute,g).ConfigureAwait(false);
+                long sessionUntil=Num(s,"expiresAt",1), absolute=Num(s,"absoluteExpiresAt",1);
+                if(!ControlHttp.Token(bearer)||Str(s,"account",64)!=route.Account||Str(s,"map",64)!="MJSY2"||!RouteIdentity.Hex(game,32)||sessionUntil<=now()||sessionUntil>absolute) throw new InvalidOperationException("SESSION_SCOPE");
+                RuntimeDiagnostic.Step(2,5); var acq=await Acquire(bearer,sessionUntil,absolute,g).ConfigureAwait(false);
                 var la=Exact(acq,"ok","fence","expiresAt","gameId"); long fence=Num(la,"fence",1), leased=Num(la,"expiresAt",1);
-                if(Str(la,"gameId",96)!=game||leased<=now()||leased>seen) throw new InvalidOperationException("LEASE_SCOPE");
-                lock(gate){ Check(g); view=new AuthorityView(route,bearer,game,g,fence,leased,seen,absolute); ownedLease=view; state="LOAD"; renewAt=now()+30; }
+                if(Str(la,"gameId",96)!=game||leased<=now()||leased>sessionUntil) throw new InvalidOperationException("LEASE_SCOPE");
+                lock(gate){ Check(g); view=new AuthorityView(route,bearer,game,g,fence,leased,sessionUntil,absolute); ownedLease=view; state="LOAD"; renewAt=now()+30; }
                 RuntimeDiagnostic.Step(2,6);
-                await Native("cleanup",ci,g).ConfigureAwait(false);
+                await Native("cleanup",nonce,g).ConfigureAwait(false);
                 RuntimeDiagnostic.Step(2,7);
                 ArchiveView v=await LoadWithCompletionBudget(false,0,g).ConfigureAwait(false);
                 Check(g); if(Current(false)==null) throw new InvalidOperationException("LEASE_EXPIRED");

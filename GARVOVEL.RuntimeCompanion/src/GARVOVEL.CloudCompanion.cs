@@ -48,8 +48,8 @@ namespace GARVOVEL.RuntimeCompanion {
   static readonly RouteService route=new RouteService(new LoadedModuleTransport());
   static readonly CompletionService completion=new CompletionService(new LoadedCompletionTransport());
   static readonly SaveRelay saves=new SaveRelay();
-  static readonly NoArg rt=NewTicket;static readonly OneArg rb=Begin,rr=Read,cp=Poll,cr=ReadCompletion,ca=Accept,cs=Seal,tick=Tick,save=Save;static readonly StartArg start=Start;
-  static readonly Registration registration=new Registration(new Delegate[]{rt,rb,rr,cp,cr,ca,cs,start,tick,save});
+  static readonly NoArg newTicket=NewTicket;static readonly OneArg begin=Begin,read=Read,poll=Poll,readCompletion=ReadCompletion,accept=Accept,seal=Seal,tick=Tick,save=Save;static readonly StartArg start=Start;
+  static readonly Registration registration=new Registration(new Delegate[]{newTicket,begin,read,poll,readCompletion,accept,seal,start,tick,save});
   static RuntimeService runtime;static volatile bool active,admitted;static bool started,failed;static int owner,lifecycle;static string[] nativeText;
   static string account,tag,boot,epoch;static FixedNativeOps nativeOps;static Task<MapIdentity> hashTask;
   static Task work;static CancellationTokenSource cancellation;static long nextWorker;
@@ -71,8 +71,8 @@ namespace GARVOVEL.RuntimeCompanion {
     if(!registration.Ready||!SessionFlow.ProductEnabled||!active)return "LCWID1|OFF";if(started||hashTask!=null)return "LCWID1|BUSY";
     owner=Thread.CurrentThread.ManagedThreadId;admitted=true;nativeText=new string[]{(string)map,(string)user,(string)secret,(string)character};
     account=nativeText[1];tag=(string)battleTag;var owned=lifecycle;var a=LoadedData.Jn();nativeOps=new FixedNativeOps(a,FreshNativeArgs,()=>Owner()&&admitted&&lifecycle==owned,()=>Owner()&&admitted&&lifecycle==owned,account);
-    var renewal=route.Call(1,null);if(renewal==null||renewal.Length!=38)throw new InvalidOperationException();
-    var snap=route.Call(2,renewal.Substring(6));var snapParts=snap.Split('|');if(snapParts.Length!=4||snapParts[0]!="LCWR1"||!RouteService.Hex(snapParts[1])||!RouteService.Epoch(snapParts[2])||snapParts[3]!=renewal.Substring(6))throw new InvalidOperationException();
+    var ticket=route.Call(1,null);if(ticket==null||ticket.Length!=38)throw new InvalidOperationException();
+    var snap=route.Call(2,ticket.Substring(6));var snapParts=snap.Split('|');if(snapParts.Length!=4||snapParts[0]!="LCWR1"||!RouteService.Hex(snapParts[1])||!RouteService.Epoch(snapParts[2])||snapParts[3]!=ticket.Substring(6))throw new InvalidOperationException();
     boot=snapParts[1];epoch=snapParts[2];if(route.Call(3,epoch)!=snap)throw new InvalidOperationException();
     if(runtime==null){var localData=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);if(string.IsNullOrEmpty(localData))throw new InvalidOperationException();var root=Path.Combine(localData,"GARVOVELMapworks","CloudStore");runtime=new RuntimeService(Path.Combine(root,"imports"),Path.Combine(LoadedData.Documents(),"Warcraft III","CustomMapData"),Path.Combine(root,"queue"),Now);}
     var path=LoadedData.CurrentMap(a);var token=cancellation.Token;hashTask=Task.Run(()=>LoadedData.Hash(path,token),token);return "LCWID1|WAIT";
