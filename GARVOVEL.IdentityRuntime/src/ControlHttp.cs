@@ -7,7 +7,7 @@ public sealed class ControlHttp : IControlHttp, IDisposable {
     private static string Origin{get{return Environment.GetEnvironmentVariable("GARVOVEL_CONTROL_ORIGIN")??"https://cloud-control.example";}}
     private readonly HttpClient client;
     public ControlHttp():this(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,UseDefaultCredentials=false,Credentials=null}){}
-    internal ControlHttp(HttpMessageHandler handler){client=new HttpClient(handler);client.Timeout=System.Threading.Timeout.InfiniteTimeSpan;}
+    internal ControlHttp(HttpMessageHandler handler){client=new HttpClient(handler);client.Timeout=Timeout.InfiniteTimeSpan;}
     private static string Path(ControlRoute route){switch(route){case ControlRoute.Challenge:return"/cloud/v1/challenge";case ControlRoute.Session:return"/cloud/v1/session";case ControlRoute.Acquire:return"/cloud/v1/lease/acquire";case ControlRoute.Renew:return"/cloud/v1/lease/renew";case ControlRoute.Import:return"/cloud/v1/import";case ControlRoute.Release:return"/cloud/v1/lease/release";default:throw new InvalidOperationException();}}
     public async Task<ControlReply> Post(ControlRoute route,JObject body,string bearer,CancellationToken cancel,RouteIdentity admission=null){
         bool traced=route!=ControlRoute.Release;

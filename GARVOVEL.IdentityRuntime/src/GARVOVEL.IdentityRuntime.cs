@@ -108,7 +108,7 @@ namespace GARVOVEL.IdentityRuntime
         {
             var operation = captureOperation == null ? null : captureOperation();
             var operationInvalidate = operation == null ? invalidate : operation.Invalidate;
-            var original = current(true);
+            var before = current(true);
             return Task.Run(delegate
             {
                 cancel.ThrowIfCancellationRequested();
@@ -120,7 +120,6 @@ namespace GARVOVEL.IdentityRuntime
                 int phase = 51;
                 try
                 {
-                    var before = original;
                     if (before == null || !Same(before, current(true)) || !before.Live(now()))
                         throw new InvalidOperationException("SAVE_AUTHORITY");
                     phase = 52;
@@ -202,7 +201,7 @@ namespace GARVOVEL.IdentityRuntime
         private SessionFlow active;
         private NativeQueue queue;
         private bool disposed;
-        private readonly int owner = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        private readonly int owner = Thread.CurrentThread.ManagedThreadId;
 
         public RuntimeService(string codeOwnedJournalDirectory, Func<long> clock)
         {
@@ -292,8 +291,6 @@ namespace GARVOVEL.IdentityRuntime
     }
     internal sealed class SaveRevision
     {
-        public SaveRevision()
-        { }
         private long revision;
         private SaveResult last;
 
@@ -333,7 +330,7 @@ namespace GARVOVEL.IdentityRuntime
         public RouteIdentity(string account, string boot, long epoch, string mapHash, string md5, string originalBattleTag = "")
         {
             if (string.IsNullOrEmpty(account) || account != account.ToLowerInvariant() || account.Length > 64 ||
-                !Hex(boot, 32) || epoch < 1 || epoch > 2147483647 || !Hex(mapHash, 64) || !Hex(md5, 32) ||
+                !Hex(boot, 32) || epoch < 1 || epoch > int.MaxValue || !Hex(mapHash, 64) || !Hex(md5, 32) ||
                 originalBattleTag == null || originalBattleTag.Length > 40 || originalBattleTag.Any(c => c < 0x20 || c == 0x7f))
                 throw new InvalidOperationException("ROUTE");
             Account = account; Boot = boot; Epoch = epoch; MapHash = mapHash; ApprovedMd5 = md5;

@@ -78,7 +78,7 @@ namespace GARVOVEL.IdentityRuntime {
         private void InvalidateEpoch(long capturedEpoch){ lock(epochGate){ if(capturedEpoch!=epoch)return; invalid=true; InvalidateNative(); } }
         private bool OperationCurrent(){ var t=executing; return t==null||t.IsCurrent(this); }
         internal OperationTicket CaptureOperation(){ lock(epochGate){ return new OperationTicket(this,epoch); } }
-        internal Action CaptureInvalidator(){ var t=CaptureOperation(); return t.Invalidate; }
+        internal Action CaptureInvalidator(){ return CaptureOperation().Invalidate; }
         public void Invalidate(){ lock(epochGate){ if(epoch==long.MaxValue)throw new InvalidOperationException("ARCHIVE_EPOCH_EXHAUSTED"); Interlocked.Increment(ref epoch); invalid=true; InvalidateNative(); } }
 
         // One operation's capability. Stale tickets can never revoke a newer owner.

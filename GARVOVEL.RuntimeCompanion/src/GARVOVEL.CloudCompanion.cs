@@ -53,7 +53,7 @@ namespace GARVOVEL.RuntimeCompanion {
   static RuntimeService runtime;static volatile bool active,admitted;static bool started,failed;static int owner,lifecycle;static string[] nativeText;
   static string account,tag,boot,epoch;static FixedNativeOps nativeOps;static Task<MapIdentity> hashTask;
   static Task work;static CancellationTokenSource cancellation;static long nextWorker;
-  static long Now(){return (DateTime.UtcNow.Ticks-621355968000000000L)/10000000L;}
+  static long Now(){return (DateTime.UtcNow.Ticks-621355968000000000L)/TimeSpan.TicksPerSecond;}
   static bool Owner(){return active&&Thread.CurrentThread.ManagedThreadId==owner;}
   static object[] FreshNativeArgs(){if(!Owner()||!admitted||nativeText==null||nativeText.Length!=4)return null;return new object[]{(JassStringArg)nativeText[0],(JassStringArg)nativeText[1],(JassStringArg)nativeText[2],(JassStringArg)nativeText[3]};}
   static JassStringRet Route(uint op,JassStringArg value){try{return registration.Ready?route.Call(op,(string)value):"LCWE1|UNAVAILABLE";}catch(Exception){return default(JassStringRet);}}

@@ -29,7 +29,7 @@ namespace GARVOVEL.RoutePrototype {
   protected virtual bool Valid(uint op,string value){return op==1?value==null:op==2?Hex(value):op==3&&Epoch(value);}
   public string Call(uint op,string value){if(!active)return error+"OFF";if(!Valid(op,value))return error+"INPUT";try{var reply=transport.Call(op,value);return reply==null?error+"UNAVAILABLE":reply.Length==0?error+"INPUT":reply;}catch(Exception){return error+"UNAVAILABLE";}}
   public static bool Hex(string s){return s!=null&&s.Length==32&&s.All(c=>(c>='0'&&c<='9')||(c>='a'&&c<='f'));}
-  public static bool Epoch(string s){long v;return s!=null&&s.Length>0&&s.Length<=10&&s[0]!='0'&&s.All(c=>c>='0'&&c<='9')&&long.TryParse(s,out v)&&v<=2147483647;}
+  public static bool Epoch(string s){long v;return s!=null&&s.Length>0&&s.Length<=10&&s[0]!='0'&&s.All(c=>c>='0'&&c<='9')&&long.TryParse(s,out v)&&v<=int.MaxValue;}
  }
 }
 
